@@ -266,6 +266,7 @@ namespace INDI
                     if (values.Contains(ABORT_ON))
                     {
                         camera.AbortExposure();
+                        imaging = false;
                         setProperties("CCD_EXPOSURE", State.Ok);
                         setProperties("CCD_ABORT_EXPOSURE", State.Ok, "Exposure aborted");
                     }

@@ -8,7 +8,8 @@ using System.Threading;
 
 namespace INDI {
 	/// <summary>
-	/// Exposes an ASCOM dome as the properties HORIZONTAL_COORD, ON_COORD_SET and DOME_SHUTTER.
+	/// Exposes an ASCOM dome as the properties HORIZONTAL_COORD, ON_COORD_SET, DOME_SHUTTER and
+	/// DOME_PARK.
 	/// </summary>
 	public class DomeWrapper : DeviceWrapper {
 
@@ -30,6 +31,7 @@ namespace INDI {
             horizontalCoordHandler(Operation.REGISTER);
             onCoordSetHandler(Operation.REGISTER);
             shutterHandler(Operation.REGISTER);
+            domeParkHandler(Operation.REGISTER);
         }
 
         protected override int iface()
@@ -72,10 +74,10 @@ namespace INDI {
                         // through the opening and closing flags. A move started elsewhere produces
                         // no message.
                         if(dome.ShutterStatus == ShutterState.shutterClosed && closing) {
-                            setProperties("SHUTTER", State.Ok, "Closed");
+                            setProperties("DOME_SHUTTER", State.Ok, "Closed");
                             closing = false;
                         } else  if(dome.ShutterStatus == ShutterState.shutterOpen && opening) {
-                            setProperties("SHUTTER", State.Ok, "Opened");
+                            setProperties("DOME_SHUTTER", State.Ok, "Opened");
                             opening = false;
                         }
                         // Any poll that finds the dome not slewing clears motion and reports Ok.

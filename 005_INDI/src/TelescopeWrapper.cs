@@ -61,6 +61,7 @@ namespace INDI
             onCoordSetHandler(Operation.REGISTER);
             telescopeParkHandler(Operation.REGISTER);
             geographicCoordHandler(Operation.REGISTER);
+            timeLSTHandler(Operation.REGISTER);
             pulseGuideNSHandler(Operation.REGISTER);
             pulseGuideWEHandler(Operation.REGISTER);
         }
