@@ -16,11 +16,12 @@ namespace INDI.Tests
     {
         private readonly BlockingCollection<int> input = new BlockingCollection<int>();
         private readonly StringWriter output = new StringWriter();
+        private readonly Served channel;
         private int read;
 
         public Session(params string[] drivers)
         {
-            new Channel(drivers.ToList(), output, new Input(input));
+            channel = new Served(drivers.ToList(), output, new Input(input));
         }
 
         public void Send(string xml)
@@ -80,9 +81,13 @@ namespace INDI.Tests
             Expect("<setSwitchVector device='" + device + "' name='CONNECTION' state='Ok'");
         }
 
+        /// <summary>
+        /// Ends the input, and waits until the channel has disposed of its devices.
+        /// </summary>
         public void Dispose()
         {
             input.CompleteAdding();
+            channel.Ended.Wait(TimeSpan.FromSeconds(10));
         }
 
         private string text()
@@ -106,6 +111,19 @@ namespace INDI.Tests
                 at += part.Length;
             }
             return true;
+        }
+
+        private class Served : Channel
+        {
+            public readonly ManualResetEventSlim Ended = new ManualResetEventSlim();
+
+            public Served(System.Collections.Generic.List<string> drivers, TextWriter writer, TextReader reader) : base(drivers, writer, reader) { }
+
+            public override void Dispose(bool shutdown)
+            {
+                base.Dispose(shutdown);
+                Ended.Set();
+            }
         }
 
         private class Input : TextReader
