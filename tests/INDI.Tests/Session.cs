@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -117,7 +118,7 @@ namespace INDI.Tests
         {
             public readonly ManualResetEventSlim Ended = new ManualResetEventSlim();
 
-            public Served(System.Collections.Generic.List<string> drivers, TextWriter writer, TextReader reader) : base(drivers, writer, reader) { }
+            public Served(List<string> drivers, TextWriter writer, TextReader reader) : base(drivers, writer, reader) { }
 
             public override void Dispose(bool shutdown)
             {
