@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -96,12 +97,12 @@ namespace INDI
                             lastTemperature = camera.CCDTemperature;
                         }
                     }
-                    System.Threading.Thread.Sleep(1000);
                 }
                 catch (Exception e)
                 {
                     Logger.Log("Exception in driver loop", e);
                 }
+                System.Threading.Thread.Sleep(1000);
             }
         }
 
@@ -224,7 +225,7 @@ namespace INDI
                 case Operation.NEW:
                     duration = parseNumber(values["CCD_EXPOSURE_VALUE"]);
                     
-                    headers["EXPOSURE"] = duration.ToString();
+                    headers["EXPOSURE"] = duration.ToString(CultureInfo.InvariantCulture);
                    
                     camera.StartExposure(duration, lightFrame);
               
@@ -557,11 +558,11 @@ namespace INDI
                     Logger.Log("FITS write");
 
                     if (camera.CanSetCCDTemperature)
-                        headers["CCD-TEMP"] = camera.CCDTemperature.ToString();
+                        headers["CCD-TEMP"] = camera.CCDTemperature.ToString(CultureInfo.InvariantCulture);
                     headers["XBINNING"] = camera.BinX.ToString();
                     headers["YBINNING"] = camera.BinY.ToString();
-                    headers["XPIXSZ"] = camera.PixelSizeX.ToString();
-                    headers["YPIXSZ"] = camera.PixelSizeY.ToString();
+                    headers["XPIXSZ"] = camera.PixelSizeX.ToString(CultureInfo.InvariantCulture);
+                    headers["YPIXSZ"] = camera.PixelSizeY.ToString(CultureInfo.InvariantCulture);
                     headers["INSTRUME"] = "'" + camera.Name + "'";
                     
                     if (data is int[,])
@@ -584,10 +585,11 @@ namespace INDI
                             string path = uploadDir.Replace("/", "\\") + "\\"
                                         + uploadPrefix.Replace("XXX",uploadIndex.ToString("000")) + ".fits";
                       
-                            FileStream fileStream = new FileStream(path, FileMode.Create);
-                            MemoryStream memoryStream = fits.GetBuffer();
-                            fileStream.Write(memoryStream.GetBuffer(), 0, (int)memoryStream.Length);
-                            fileStream.Close();
+                            using (FileStream fileStream = new FileStream(path, FileMode.Create))
+                            {
+                                MemoryStream memoryStream = fits.GetBuffer();
+                                fileStream.Write(memoryStream.GetBuffer(), 0, (int)memoryStream.Length);
+                            }
                             uploadIndex++;
                         }
                         catch (Exception e)

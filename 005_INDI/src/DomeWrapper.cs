@@ -21,6 +21,7 @@ namespace INDI {
         private OnCoordSet onCoordSet = OnCoordSet.SLEW;
         private double lastAlt = Double.NaN;
         private double lastAz = Double.NaN;
+        private State lastState;
 
         /// <summary>
         /// Each handler adds itself to the inherited dictionary under its property name. The
@@ -89,12 +90,12 @@ namespace INDI {
                             setProperties("HORIZONTAL_COORD", State.Ok);
                         }
                     }
-                    Thread.Sleep(1000);
                 }
                 catch (Exception e)
                 {
                     Logger.Log("Exception in driver loop", e);
                 }
+                Thread.Sleep(1000);
             }
         }
 
@@ -138,16 +139,17 @@ namespace INDI {
                 }
                 case Operation.SET: {
                     if(dome.ShutterStatus == ShutterState.shutterOpen) {
- 						// Sends only on change. lastAlt and lastAz start as NaN, and NaN compares
- 						// unequal to every value, so the first SET always sends.
- 						if(lastAlt != dome.Altitude || lastAz != dome.Azimuth) {                   
-	                        setNumberVectorOpen("HORIZONTAL_COORD", state, 60, message);
+ 						// Sends only on change of the coordinates or the state, or with a message.
+ 						// lastAlt and lastAz start as NaN, and NaN compares unequal to every
+ 						// value, so the first SET always sends.
+ 						if(lastAlt != dome.Altitude || lastAz != dome.Azimuth || lastState != state || message != null) {                   
+	                        setNumberVectorOpen("HORIZONTAL_COORD", lastState = state, 60, message);
 	                        oneNumber("ALT", lastAlt = dome.Altitude);
 	                        oneNumber("AZ", lastAz = dome.Azimuth);
 	                        setNumberVectorClose();
 	                    }
-                    } else if(lastAlt != 0 || lastAz != 0) {
-                        setNumberVectorOpen("HORIZONTAL_COORD", state, 60, message);
+                    } else if(lastAlt != 0 || lastAz != 0 || lastState != state || message != null) {
+                        setNumberVectorOpen("HORIZONTAL_COORD", lastState = state, 60, message);
                         oneNumber("ALT", lastAlt = 0);
                         oneNumber("AZ", lastAz = 0);
                         setNumberVectorClose();

@@ -70,7 +70,7 @@ namespace INDI
 
       Write("END", null, null);
       // 36 cards of 80 characters fill one 2880-byte block, the unit the format is built from.
-      while (headerCount < 36) {
+      while (headerCount % 36 != 0) {
         Write("", null, null);
       }
 
@@ -122,7 +122,7 @@ namespace INDI
       }
 
       Write("END", null, null);
-      while (headerCount < 36) {
+      while (headerCount % 36 != 0) {
         Write("", null, null);
       }
 

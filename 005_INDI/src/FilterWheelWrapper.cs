@@ -49,10 +49,10 @@ namespace INDI {
               lastReportedPosition = newPos;
             }
           }
-          Thread.Sleep(1000);
         } catch (Exception exception) {
           Logger.Log("Exception in driver loop", exception);
         }
+        Thread.Sleep(1000);
       }
     }
 

@@ -65,10 +65,10 @@ namespace INDI {
               lastReportedIsMoving = newIsMoving;
             }
           }
-          Thread.Sleep(1000);
         } catch (Exception exception) {
           Logger.Log("Exception in driver loop", exception);
         }
+        Thread.Sleep(1000);
       }
     }
 
@@ -140,7 +140,7 @@ namespace INDI {
 
         case Operation.NEW:
           // The step is kept after the move, so later reports and the next move reuse it.
-          this.focusStep = (short) this.parseNumber(values["FOCUS_RELATIVE_POSITION"]);
+          this.focusStep = (int) this.parseNumber(values["FOCUS_RELATIVE_POSITION"]);
           if (this.focuser.Absolute) {
             // An absolute focuser takes a target: at 5000, moving inward by 100 goes to 4900. A
             // relative focuser takes the signed offset itself, here -100.

@@ -96,10 +96,8 @@ namespace INDI {
                    crnl = false;
                    continue;
                }
-			   if (crnl)
-               {
-                   crnl = false;
-               } else if((char)ch == '\n')
+               crnl = false;
+			   if((char)ch == '\n')
                {
 				   line++;
 				   col = 0;
@@ -157,6 +155,10 @@ namespace INDI {
 				    if((char)ch == '>' && sb.ToString().EndsWith("--")) {
 					    sb.Clear();
 					    state = popState(stack);
+					    // A comment at top level goes back to PRE, as a declaration does.
+					    if(state == State.TEXT && count == 0) {
+						    state = State.PRE;
+					    }
 				    } else {
 					    sb.Append((char)ch);
 				    }
@@ -173,7 +175,7 @@ namespace INDI {
 					    state = popState(stack);
 					    // A declaration at top level goes back to PRE instead of TEXT, so prologue
 					    // whitespace is never reported as text.
-					    if(state == State.TEXT) {
+					    if(state == State.TEXT && count == 0) {
 						    state = State.PRE;
 					    }
 				    }
@@ -186,6 +188,7 @@ namespace INDI {
 					    stack.Push(state);
 					    state = State.CLOSE_TAG;
 				    } else if((char)ch == '?') {
+					    stack.Push(state);
 					    state = State.DOCTYPE;
 				    } else {
 					    stack.Push(state);
@@ -212,9 +215,9 @@ namespace INDI {
 					    } else if(str.StartsWith("#x")) {
                             // "&#x41;" parses as 0x41 and yields 'A'. "&#65;" takes the decimal
                             // branch below and yields 'A' too.
-                            sb.Append((char)Convert.ToInt16(str.Substring(2), 16));
+                            sb.Append(char.ConvertFromUtf32(Convert.ToInt32(str.Substring(2), 16)));
 					    } else if( str.StartsWith("#")) {
-						    sb.Append((char)Int32.Parse(str.Substring(1)));
+						    sb.Append(char.ConvertFromUtf32(Int32.Parse(str.Substring(1))));
 					    } else {
 						    throw new Exception("Unknown entity: &" + str + "; near line " + line + ", column " + col);
 					    }

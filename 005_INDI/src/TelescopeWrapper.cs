@@ -109,17 +109,22 @@ namespace INDI
                         {
                             // Whenever the mount is not slewing, any recorded motion is cleared,
                             // including a manual N/S/W/E move. The motion switches then read off
-                            // on the next SET.
+                            // on the next SET. A slew made for ON_COORD_SET SLEW stops siderial
+                            // tracking once it is done.
+                            if (motion == Motion.Slew && onCoordSet == OnCoordSet.SLEW && telescope.CanSetTracking)
+                            {
+                                telescope.Tracking = false;
+                            }
                             motion = Motion.None;
                             setProperties("EQUATORIAL_COORD", State.Ok);
                         }
                     }
-                    Thread.Sleep(1000);
                 }
                 catch (Exception e)
                 {
                     Logger.Log("Exception in driver loop", e);
                 }
+                Thread.Sleep(1000);
             }
         }
 
@@ -297,9 +302,9 @@ namespace INDI
                     break;
                 case Operation.SET:
                     // Coordinates are sent only when RA, Dec or the state has changed since the
-                    // last send. This keeps the one-second poll from repeating identical updates.
-                    // lastState is updated inside the call below.
-                    if (lastDec != telescope.Declination || lastRA != telescope.RightAscension || lastState != state)
+                    // last send, or with a message. This keeps the one-second poll from repeating
+                    // identical updates. lastState is updated inside the call below.
+                    if (lastDec != telescope.Declination || lastRA != telescope.RightAscension || lastState != state || message != null)
                     {
                         // The timeout of 60 tells clients a slew may take up to that long before
                         // the state is refreshed.
@@ -324,8 +329,9 @@ namespace INDI
                         case OnCoordSet.SLEW:
                             if(telescope.CanSetTracking)
                             {
-                                // Stop siderial tracking.
-                                telescope.Tracking = false;
+                                // An equatorial slew needs tracking on. Siderial tracking is
+                                // stopped once the slew is done.
+                                telescope.Tracking = true;
                             }
                             // With an async slew the handler returns at once, leaving the property
                             // Busy. The poll loop sets it back to Ok once Slewing turns false. The
@@ -341,6 +347,10 @@ namespace INDI
                                 setProperties("EQUATORIAL_COORD", State.Busy, "Slewing...");
                                 motion = Motion.Slew;
                                 telescope.SlewToCoordinates(ra, dec);
+                                if (telescope.CanSetTracking)
+                                {
+                                    telescope.Tracking = false;
+                                }
                                 motion = Motion.None;
                                 setProperties("EQUATORIAL_COORD", State.Ok, "Slew done");
                             }
@@ -453,9 +463,18 @@ namespace INDI
                         // returns the coordinate and motion properties to Ok, so clients see
                         // nothing still Busy.
                         telescope.AbortSlew();
-                        telescope.MoveAxis(TelescopeAxes.axisPrimary, 0);
-                        telescope.MoveAxis(TelescopeAxes.axisSecondary, 0);
-                        telescope.Tracking = false;
+                        if (telescope.CanMoveAxis(TelescopeAxes.axisPrimary))
+                        {
+                            telescope.MoveAxis(TelescopeAxes.axisPrimary, 0);
+                        }
+                        if (telescope.CanMoveAxis(TelescopeAxes.axisSecondary))
+                        {
+                            telescope.MoveAxis(TelescopeAxes.axisSecondary, 0);
+                        }
+                        if (telescope.CanSetTracking)
+                        {
+                            telescope.Tracking = false;
+                        }
                         motion = Motion.None;
                         setProperties(coordName, State.Ok);
                         setProperties("TELESCOPE_MOTION_NS", State.Ok);
@@ -476,8 +495,8 @@ namespace INDI
             double max;
             double value;
             double best;
-            // Every exception in this handler is swallowed, and no reply is sent. A NEW that
-            // arrives before DEFINE finds rates still null and ends here silently.
+            // Exceptions are swallowed except those of NEW, which answer the property in Alert. A
+            // NEW that arrives before DEFINE finds rates still null and fails.
             try
             {
                 switch (operation)
@@ -545,7 +564,7 @@ namespace INDI
                         break;
                 }
             }
-            catch { }
+            catch when (operation != Operation.NEW) { }
         }
 
         private void telescopeMotionWEHandler(Operation operation, State state = State.Idle, string message = null, Dictionary<string, string> values = null)
@@ -581,16 +600,16 @@ namespace INDI
                     case Operation.NEW:
                         if (values.Contains(MOTION_WEST_ON))
                         {
-                            motion = Motion.West;
                             // West drives the primary axis at a negative rate and east at a
                             // positive one. Dividing by 60 turns the published rate back into
-                            // ASCOM degrees per second.
+                            // ASCOM degrees per second. The motion is recorded once the axis moves.
                             telescope.MoveAxis(TelescopeAxes.axisPrimary, -motionRate / 60);
+                            motion = Motion.West;
                         }
                         else if (values.Contains(MOTION_EAST_ON))
                         {
-                            motion = Motion.East;
                             telescope.MoveAxis(TelescopeAxes.axisPrimary, motionRate / 60);
+                            motion = Motion.East;
                         }
                         else
                         {
@@ -615,7 +634,7 @@ namespace INDI
                         break;
                 }
             }
-            catch { }
+            catch when (operation != Operation.NEW) { }
         }
 
         private void telescopeMotionNSHandler(Operation operation, State state = State.Idle, string message = null, Dictionary<string, string> values = null)
@@ -651,15 +670,15 @@ namespace INDI
                     case Operation.NEW:
                         if (values.Contains(MOTION_NORTH_ON))
                         {
-                            motion = Motion.North;
                             // North drives the secondary axis at a positive rate and south at a
                             // negative one.
                             telescope.MoveAxis(TelescopeAxes.axisSecondary, motionRate / 60);
+                            motion = Motion.North;
                         }
                         else if (values.Contains(MOTION_SOUTH_ON))
                         {
-                            motion = Motion.South;
                             telescope.MoveAxis(TelescopeAxes.axisSecondary, -motionRate / 60);
+                            motion = Motion.South;
                         }
                         else
                         {
@@ -682,7 +701,7 @@ namespace INDI
                         break;
                 }
             }
-            catch { }
+            catch when (operation != Operation.NEW) { }
         }
 
         private void pulseGuideNSHandler(Operation operation, State state = State.Idle, string message = null, Dictionary<string, string> values = null)

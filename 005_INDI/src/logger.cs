@@ -14,17 +14,20 @@ namespace INDI
     public static bool logOn = false;
 
     static private TextWriter logWriter = null;
-    private static string logFile;
+    // The log is in the user profile folder and named after the product.
+    private static string logFile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.Create) + "\\" + Application.ProductName + ".log";
+    private static object creating = new object();
     private static string DATE_FORMAT = "yyyy-MM-dd HH:mm:ss.ff";
 
     public enum Orientation {None = 0, In = 1, Out = 2};
 
     static private void log(string thread, Orientation orientation, string text, Exception exception) {
-      if (logWriter == null) {
-        // The file is created on the first entry in the user profile folder and named after the
-        // product. FileMode.Create empties any earlier log.
-        logFile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.Create) + "\\" + Application.ProductName + ".log";
-        logWriter = new StreamWriter(new FileStream(logFile, FileMode.Create));
+      // Only one thread creates the file, on the first entry. FileMode.Create empties any earlier
+      // log.
+      lock (creating) {
+        if (logWriter == null) {
+          logWriter = new StreamWriter(new FileStream(logFile, FileMode.Create));
+        }
       }
 				// The lock keeps entries from several threads from interleaving.
 				lock (logWriter) {
@@ -52,7 +55,6 @@ namespace INDI
 
       Process process = new Process();
       process.StartInfo.FileName = "notepad.exe";
-      // logFile is set only by the first logged entry.
       process.StartInfo.Arguments = logFile;
       process.Start();
     }

@@ -74,9 +74,19 @@ namespace ASCOM.DriverAccess
             }
         }
 
+        /// <summary>As a conforming driver does, refuses an equatorial slew while tracking is off.</summary>
         public void SlewToCoordinatesAsync(double ra, double dec)
         {
+            if (!Tracking)
+            {
+                throw new InvalidOperationException("Tracking is off");
+            }
             parking = false;
+            slew(ra, dec);
+        }
+
+        private void slew(double ra, double dec)
+        {
             rightAscension.MoveTo(ra, SLEW_DEGREES_PER_SECOND / 15);
             declination.MoveTo(dec, SLEW_DEGREES_PER_SECOND);
         }
@@ -105,7 +115,7 @@ namespace ASCOM.DriverAccess
         public void Park()
         {
             Tracking = false;
-            SlewToCoordinatesAsync(RightAscension, 90);
+            slew(RightAscension, 90);
             parking = true;
         }
 

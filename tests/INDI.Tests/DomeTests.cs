@@ -20,6 +20,8 @@ namespace INDI.Tests
                 session.Expect("name='ON_COORD_SET' state='Ok'", "message='Action set to SYNC'");
                 session.New("Number", DOME, "HORIZONTAL_COORD", "ALT", "0", "AZ", "75");
                 session.Expect("name='HORIZONTAL_COORD' state='Ok'", "message='Synced'", "'ALT'>30<", "'AZ'>75<");
+                session.New("Number", DOME, "HORIZONTAL_COORD", "ALT", "0", "AZ", "75");
+                session.Expect("name='HORIZONTAL_COORD' state='Ok'", "message='Synced'");
             }
         }
 

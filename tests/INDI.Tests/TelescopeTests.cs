@@ -42,6 +42,8 @@ namespace INDI.Tests
                 session.Expect("message='Action set to SYNC'", "'SYNC'>On<");
                 session.New("Number", MOUNT, "EQUATORIAL_COORD", "RA", "10", "DEC", "20");
                 session.Expect("name='EQUATORIAL_COORD' state='Ok'", "message='Synced'", "'RA'>10<", "'DEC'>20<");
+                session.New("Number", MOUNT, "EQUATORIAL_COORD", "RA", "10", "DEC", "20");
+                session.Expect("name='EQUATORIAL_COORD' state='Ok'", "message='Synced'");
             }
         }
 
@@ -85,6 +87,8 @@ namespace INDI.Tests
                     session.New("Number", MOUNT, "TELESCOPE_MOTION_RATE", "MOTION_RATE", cases[index, 0]);
                     session.Expect("name='TELESCOPE_MOTION_RATE' state='Ok'", "'MOTION_RATE'>" + cases[index, 1] + "<");
                 }
+                session.New("Number", MOUNT, "TELESCOPE_MOTION_RATE", "MOTION_RATE", "fast");
+                session.Expect("name='TELESCOPE_MOTION_RATE' state='Alert'", "'MOTION_RATE'>180<");
             }
         }
 
