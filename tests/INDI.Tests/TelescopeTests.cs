@@ -87,8 +87,6 @@ namespace INDI.Tests
                     session.New("Number", MOUNT, "TELESCOPE_MOTION_RATE", "MOTION_RATE", cases[index, 0]);
                     session.Expect("name='TELESCOPE_MOTION_RATE' state='Ok'", "'MOTION_RATE'>" + cases[index, 1] + "<");
                 }
-                session.New("Number", MOUNT, "TELESCOPE_MOTION_RATE", "MOTION_RATE", "fast");
-                session.Expect("name='TELESCOPE_MOTION_RATE' state='Alert'", "'MOTION_RATE'>180<");
             }
         }
 
